@@ -104,12 +104,12 @@ namespace ZalnoRix.BusinessLogic
             return GenerateProfitLossReportFromList(sales, startDate, endDate);
         }
 
-        public List<DailyProfitPoint> GetDailyProfitChartData(DateTime startDate, DateTime endDate)
+        public List<Models.DailyProfitPoint> GetDailyProfitChartData(DateTime startDate, DateTime endDate)
         {
             var sales = SaleDAL.GetSales(startDate, endDate) ?? new List<Sale>();
             
             var dailyData = sales.GroupBy(s => s.SaleDate.Date)
-                .Select(group => new DailyProfitPoint
+                .Select(group => new Models.DailyProfitPoint
                 {
                     Date = group.Key,
                     Revenue = group.Sum(s => s.TotalAmount),
@@ -122,13 +122,13 @@ namespace ZalnoRix.BusinessLogic
             return FillMissingDates(dailyData, startDate, endDate);
         }
 
-        private List<DailyProfitPoint> FillMissingDates(List<DailyProfitPoint> data, DateTime start, DateTime end)
+        private List<Models.DailyProfitPoint> FillMissingDates(List<Models.DailyProfitPoint> data, DateTime start, DateTime end)
         {
-            var result = new List<DailyProfitPoint>();
+            var result = new List<Models.DailyProfitPoint>();
             for (var dt = start.Date; dt <= end.Date; dt = dt.AddDays(1))
             {
                 var existing = data.FirstOrDefault(d => d.Date.Date == dt);
-                result.Add(existing ?? new DailyProfitPoint { Date = dt, Revenue = 0, Profit = 0 });
+                result.Add(existing ?? new Models.DailyProfitPoint { Date = dt, Revenue = 0, Profit = 0 });
             }
             return result;
         }

@@ -12,7 +12,7 @@ namespace ZalnoRix.Helpers
         {
             // Get dynamic SMTP settings from SettingsBLL
             var settings = SettingsBLL.Instance.GetSettings();
-            string dbFileName = "ZennetorDatabase.db";
+            string dbFileName = "ZalnoRix.db";
             string dbPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, dbFileName);
             
             string tempDir = Path.Combine(Path.GetTempPath(), "ZennetorBackups");

@@ -78,10 +78,10 @@ namespace ZalnoRix.Views
 
         private void GenerateLedgerPDF(string filePath)
         {
-            StoreSettings settings = DatabaseHelper.GetSettings();
-            string storeName = settings?.StoreName ?? "BRIRIRIX SOLUTIONS";
-            string storeAddress = settings?.Address ?? "Business Address";
-            string storePhone = settings?.Phone ?? "Business Phone";
+            Settings settings = BusinessLogic.SettingsBLL.Instance.CurrentSettings;
+            string storeName = settings?.BusinessName ?? "BRIRIRIX SOLUTIONS";
+            string storeAddress = settings?.BusinessAddress ?? "Business Address";
+            string storePhone = settings?.BusinessPhone ?? "Business Phone";
 
             Document document = new Document(PageSize.A4.Rotate(), 36, 36, 54, 54);
             using (FileStream fs = new FileStream(filePath, FileMode.Create))

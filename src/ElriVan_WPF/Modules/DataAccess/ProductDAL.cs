@@ -438,6 +438,8 @@ namespace ZalnoRix.DataAccess
                 SubCategoryId = r["SubCategoryId"] != DBNull.Value ? Convert.ToInt32(r["SubCategoryId"]) : 0,
                 CloudId = r["CloudId"] != DBNull.Value ? r["CloudId"]?.ToString() : null
             };
+            p.Category = p.CategoryId > 0 ? CategoryDAL.GetCategoryById(p.CategoryId)?.Name : null;
+            p.SubCategory = SubCategoryDAL.GetSubCategoryById(p.SubCategoryId)?.Name;
             int isSyncedOrd = r.GetOrdinal("IsSynced");
             if (isSyncedOrd != -1 && !r.IsDBNull(isSyncedOrd))
                 p.IsSynced = Convert.ToInt32(r[isSyncedOrd]) == 1;
