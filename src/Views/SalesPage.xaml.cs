@@ -56,8 +56,8 @@ namespace ZalnoRix.Views
                     // Recalculate totals after grid finalizes the edit
                     this.Dispatcher.BeginInvoke(new Action(() =>
                     {
-                        item.Total = item.Quantity * item.UnitPrice;
-                        item.TaxAmount = item.IsTaxable ? (item.Total * 0.075m) : 0m;
+                        item.TaxAmount = POSHelper.CalculateTax(item);
+                        item.Total = POSHelper.CalculateTotal(item);
                         RefreshCart();
                     }), System.Windows.Threading.DispatcherPriority.Background);
                 }
