@@ -12,6 +12,10 @@ namespace ZalnoRix.DataAccess
     {
         // PRODUCTION HARDENING: Global lock for database operations to prevent SQLITE_BUSY and lock errors
         private static readonly object _dbLock = new object();
+
+        // Products with the names of their category and sub-category
+        private const string SelectProducts = "SELECT *, (SELECT Name FROM Categories WHERE Id = Products.CategoryId) AS Category, " +
+            "(SELECT Name FROM SubCategories WHERE Id = Products.SubCategoryId) AS SubCategory FROM Products";
         #region Schema Discovery
         // PRODUCTION HARDENING: Ensure all logic-required columns exist
         private static void EnsureColumnsExist()
@@ -117,8 +121,8 @@ namespace ZalnoRix.DataAccess
                     using (var db = DatabaseHelper.GetConnection())
                     {
                         var sql = threshold.HasValue 
-                            ? "SELECT * FROM Products WHERE StockQuantity <= @limit ORDER BY StockQuantity ASC"
-                            : "SELECT * FROM Products WHERE StockQuantity <= ReorderLevel ORDER BY StockQuantity ASC";
+                            ? SelectProducts + " WHERE StockQuantity <= @limit ORDER BY StockQuantity ASC"
+                            : SelectProducts + " WHERE StockQuantity <= ReorderLevel ORDER BY StockQuantity ASC";
                             
                         using (var cmd = new SQLiteCommand(sql, db))
                         {
@@ -263,7 +267,7 @@ namespace ZalnoRix.DataAccess
                 {
                     using (var db = DatabaseHelper.GetConnection())
                     {
-                        using (var cmd = new SQLiteCommand("SELECT * FROM Products WHERE IsSynced = 0", db))
+                        using (var cmd = new SQLiteCommand(SelectProducts + " WHERE IsSynced = 0", db))
                         {
                             using (var r = cmd.ExecuteReader())
                                 while (r.Read()) list.Add(ReadProduct(r));
@@ -293,7 +297,7 @@ namespace ZalnoRix.DataAccess
                 {
                     using (var db = DatabaseHelper.GetConnection())
                     {
-                        const string sql = "SELECT * FROM Products ORDER BY Name ASC";
+                        const string sql = SelectProducts + " ORDER BY Name ASC";
                         using (var cmd = new SQLiteCommand(sql, db))
                         {
                             using (var r = cmd.ExecuteReader())
@@ -315,7 +319,7 @@ namespace ZalnoRix.DataAccess
                 {
                     using (var db = DatabaseHelper.GetConnection())
                     {
-                        using (var cmd = new SQLiteCommand("SELECT * FROM Products WHERE Id=@Id", db))
+                        using (var cmd = new SQLiteCommand(SelectProducts + " WHERE Id=@Id", db))
                         {
                             cmd.Parameters.AddWithValue("@Id", id);
                             using (var r = cmd.ExecuteReader())
@@ -338,7 +342,7 @@ namespace ZalnoRix.DataAccess
                 {
                     using (var db = DatabaseHelper.GetConnection())
                     {
-                        using (var cmd = new SQLiteCommand("SELECT * FROM Products WHERE Barcode=@bc LIMIT 1", db))
+                        using (var cmd = new SQLiteCommand(SelectProducts + " WHERE Barcode=@bc LIMIT 1", db))
                         {
                             cmd.Parameters.AddWithValue("@bc", barcode);
                             using (var r = cmd.ExecuteReader())
@@ -382,7 +386,7 @@ namespace ZalnoRix.DataAccess
                 {
                     using (var db = DatabaseHelper.GetConnection())
                     {
-                        const string sql = "SELECT * FROM Products WHERE Name LIKE @kw OR Sku LIKE @kw OR Barcode LIKE @kw";
+                        const string sql = SelectProducts + " WHERE Name LIKE @kw OR Sku LIKE @kw OR Barcode LIKE @kw";
                                              
                         using (var cmd = new SQLiteCommand(sql, db))
                         {
@@ -438,8 +442,8 @@ namespace ZalnoRix.DataAccess
                 SubCategoryId = r["SubCategoryId"] != DBNull.Value ? Convert.ToInt32(r["SubCategoryId"]) : 0,
                 CloudId = r["CloudId"] != DBNull.Value ? r["CloudId"]?.ToString() : null
             };
-            p.Category = p.CategoryId > 0 ? CategoryDAL.GetCategoryById(p.CategoryId)?.Name : null;
-            p.SubCategory = SubCategoryDAL.GetSubCategoryById(p.SubCategoryId)?.Name;
+            p.Category = r["Category"] as string;
+            p.SubCategory = r["SubCategory"] as string;
             int isSyncedOrd = r.GetOrdinal("IsSynced");
             if (isSyncedOrd != -1 && !r.IsDBNull(isSyncedOrd))
                 p.IsSynced = Convert.ToInt32(r[isSyncedOrd]) == 1;
