@@ -22,11 +22,10 @@ namespace ZalnoRix.BusinessLogic
         // Settings are kept as JSON beside the database (ZalnoRix.db)
         public static string SettingsPath => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ZalnoRix.settings.json");
 
-        public Settings CurrentSettings { get; private set; }
+        public Settings CurrentSettings { get; private set; } = new Settings();
 
         private SettingsBLL()
         {
-            CurrentSettings = LoadFromFile();
         }
 
         public Task InitialiseAsync()

@@ -31,7 +31,7 @@ namespace ZalnoRix.Helpers
         public void PrintReceipt(Sale sale, string businessName, string address, string phone, string footer, string currency, string logoPath)
         {
             if (sale == null) throw new ArgumentNullException(nameof(sale));
-            Settings settings = SettingsBLL.Instance.CurrentSettings ?? new Settings();
+            Settings settings = SettingsBLL.Instance.CurrentSettings;
 
             Header(businessName, address, phone, logoPath);
             Wrapped($"Receipt: {sale.ReceiptNumber}");
@@ -67,7 +67,7 @@ namespace ZalnoRix.Helpers
         public void PrintDebtReceipt(Debt debt, decimal amountPaid, string method, string businessName, string address, string phone, string currency, string logoPath)
         {
             if (debt == null) throw new ArgumentNullException(nameof(debt));
-            Settings settings = SettingsBLL.Instance.CurrentSettings ?? new Settings();
+            Settings settings = SettingsBLL.Instance.CurrentSettings;
 
             Header(businessName, address, phone, logoPath);
             Align(1);

@@ -12,8 +12,6 @@ namespace ZalnoRix.ViewModels
     {
         private readonly SalesBLL _salesBLL = new SalesBLL();
         private Customer _selectedCustomer;
-        private decimal _totalLifetimeSpent;
-        private decimal _currentTotalBalance;
 
         public event PropertyChangedEventHandler PropertyChanged;
 
@@ -30,9 +28,9 @@ namespace ZalnoRix.ViewModels
             }
         }
 
-        public string TotalLifetimeSpentDisplay => $"{Currency}{_totalLifetimeSpent:N2}";
+        public string TotalLifetimeSpentDisplay => $"{Currency}{LedgerHistory.Sum(e => e.TotalAmount):N2}";
 
-        public string CurrentTotalBalanceDisplay => $"{Currency}{_currentTotalBalance:N2}";
+        public string CurrentTotalBalanceDisplay => $"{Currency}{LedgerHistory.LastOrDefault()?.RunningBalance ?? 0m:N2}";
 
         private static string Currency => SettingsBLL.Instance.CurrentSettings.DefaultCurrency ?? "₦";
 
@@ -76,8 +74,6 @@ namespace ZalnoRix.ViewModels
                 LedgerHistory.Add(entry);
             }
 
-            _totalLifetimeSpent = sales.Sum(s => s.TotalAmount);
-            _currentTotalBalance = balance;
             OnPropertyChanged(nameof(TotalLifetimeSpentDisplay));
             OnPropertyChanged(nameof(CurrentTotalBalanceDisplay));
         }
