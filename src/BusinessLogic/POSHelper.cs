@@ -58,7 +58,7 @@ namespace ZalnoRix.BusinessLogic
         /// </summary>
         /// <param name="product">The product</param>
         /// <param name="quantity">The quantity to add</param>
-        /// <returns>The populated SaleItem</returns>
+        /// <returns>The populated SaleItem, or null when no price was given for a diverse product</returns>
         public static SaleItem AddProductToSale(Product product, int quantity = 1)
         {
             if (product == null) return null;
@@ -67,6 +67,7 @@ namespace ZalnoRix.BusinessLogic
             decimal unitPrice = product.IsDiverse
                 ? GetManualPrice(product)
                 : product.UnitPrice;
+            if (product.IsDiverse && unitPrice <= 0) return null;
 
             var saleItem = new SaleItem
             {

@@ -14,20 +14,33 @@ namespace ZalnoRix.BusinessLogic
         private static readonly object _userLock = new object();
         private static readonly UserDAL _userDAL = new UserDAL();
 
+        private const int HashIterations = 600000;
+
+        /// <summary>Salted PBKDF2 (SHA-256), stored as "salt:hash" in hex.</summary>
         public static string HashPassword(string password)
         {
-            using (var sha = SHA256.Create())
-            {
-                byte[] hash = sha.ComputeHash(Encoding.UTF8.GetBytes(password ?? string.Empty));
-                return Convert.ToHexString(hash);
-            }
+            byte[] salt = RandomNumberGenerator.GetBytes(16);
+            byte[] hash = Rfc2898DeriveBytes.Pbkdf2(password ?? string.Empty, salt, HashIterations, HashAlgorithmName.SHA256, 32);
+            return $"{Convert.ToHexString(salt)}:{Convert.ToHexString(hash)}";
+        }
+
+        /// <summary>Checks a password against a stored "salt:hash", or against an older database's unsalted SHA-256 hex.</summary>
+        public static bool VerifyPassword(string password, string stored)
+        {
+            string[] parts = (stored ?? string.Empty).Split(':');
+            string computed = parts.Length == 2
+                ? Convert.ToHexString(Rfc2898DeriveBytes.Pbkdf2(password ?? string.Empty, Convert.FromHexString(parts[0]), HashIterations, HashAlgorithmName.SHA256, 32))
+                : Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(password ?? string.Empty)));
+            return CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(computed), Encoding.ASCII.GetBytes(parts[parts.Length - 1]));
         }
 
         /// <summary>Returns the user whose username and password match, otherwise null.</summary>
         public static User Login(string username, string password)
         {
             if (string.IsNullOrWhiteSpace(username) || string.IsNullOrEmpty(password)) return null;
-            return _userDAL.GetByCredentials(username.Trim(), HashPassword(password));
+            var stored = _userDAL.GetAll().FirstOrDefault(u => u.Username == username.Trim());
+            if (stored == null || !VerifyPassword(password, stored.Password)) return null;
+            return _userDAL.GetByCredentials(stored.Username, stored.Password);
         }
 
         public static List<User> GetAllUsers()

@@ -87,6 +87,7 @@ namespace ZalnoRix.DataAccess
                 catch (Exception ex)
                 {
                     ZalnoRix.Helpers.Logger.Error("DebtDAL: AddDebtRecord failed", ex);
+                    throw;
                 }
             }
         }

@@ -22,7 +22,7 @@ namespace ZalnoRix.Helpers
             if (!Directory.Exists(folder))
                 Directory.CreateDirectory(folder);
 
-            string fileName = $"Statement_{customer.Name.Replace(" ", "_")}_{DateTime.Now:yyyyMMdd}.pdf";
+            string fileName = $"Statement_{string.Join("_", customer.Name.Split(Path.GetInvalidFileNameChars())).Replace(" ", "_")}_{DateTime.Now:yyyyMMdd}.pdf";
             string path = Path.Combine(folder, fileName);
 
             using (PdfWriter writer = new PdfWriter(path))

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -14,6 +15,7 @@ namespace ZalnoRix.Views
         private ObservableCollection<User> _users = new ObservableCollection<User>();
         private readonly string currentUsername;
         private readonly string currentUserRole;
+        private bool _roleFilterLast;
 
         public UsersPage(string username, string role) : this()
         {
@@ -46,6 +48,8 @@ namespace ZalnoRix.Views
             var users = UserBLL.GetAllUsers() ?? new List<User>();
             foreach (var u in users)
                 _users.Add(u);
+            if (_roleFilterLast) RoleFilter_SelectionChanged(this, null);
+            else SearchBox_TextChanged(this, null);
         }
 
         private void AddUserBtn_Click(object sender, RoutedEventArgs e)
@@ -115,16 +119,18 @@ namespace ZalnoRix.Views
                 return;
             }
 
-            user.Password = "123456";
+            string temporaryPassword = RandomNumberGenerator.GetString("ABCDEFGHJKLMNPQRSTUVWXYZabcdefghijkmnpqrstuvwxyz23456789", 10);
+            user.Password = temporaryPassword;
             UserBLL.UpdateUser(user);
             LoadUsers();
-            MessageBox.Show($"Password reset to default (123456) for {user.Username}", "Info",
+            MessageBox.Show($"Password reset for {user.Username}. Temporary password: {temporaryPassword}", "Info",
                             MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
         private void SearchBox_TextChanged(object sender, TextChangedEventArgs e)
         {
             if (UsersGrid == null) return;
+            _roleFilterLast = false;
 
             string filter = SearchBox.Text?.Trim().ToLower() ?? "";
 
@@ -145,6 +151,7 @@ namespace ZalnoRix.Views
         private void RoleFilter_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (UsersGrid == null) return;
+            _roleFilterLast = true;
 
             var roleComboItem = RoleFilter.SelectedItem as ComboBoxItem;
 

@@ -49,6 +49,13 @@ namespace ZalnoRix.Tests
             Assert.Equal(saleId, Assert.Single(SaleDAL.GetSalesByCustomerId(customerId)).Id);
             Assert.Equal(200m, Assert.Single(DebtDAL.SearchDebts("Chid")).Balance);
             Assert.True(debt.Id > 0);
+
+            // A debt the database refuses is not reported as saved
+            using (var conn = DatabaseHelper.GetConnection())
+            {
+                new SQLiteCommand("CREATE TRIGGER RefuseDebts BEFORE INSERT ON Debts BEGIN SELECT RAISE(ABORT, 'constraint failed'); END", conn).ExecuteNonQuery();
+            }
+            Assert.Throws<SQLiteException>(() => DebtDAL.AddDebtRecord(new Debt { CustomerId = customerId, CustomerName = "Chidi", TotalAmount = 50m, Balance = 50m }));
         }
 
         [Fact]

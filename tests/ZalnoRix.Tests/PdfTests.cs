@@ -59,6 +59,12 @@ namespace ZalnoRix.Tests
             Assert.Contains(Squeeze($"Current Balance: ₦{2500m:N2}"), text);
             Assert.Contains(Squeeze($"2026-03-01Invoice #11Cash₦{1000m:N2}"), text);
             Assert.Contains(Squeeze($"2026-03-02Invoice #12Credit₦{3000m:N2}"), text);
+
+            // A name with characters a file name can't hold still gets its statement, in the Statements folder
+            customer.Name = "Ade/Sons";
+            string path = CustomerReportHelper.GenerateStatement(customer, sales, "Test Shop", "no-logo.png");
+            Assert.Equal("Statements", Path.GetFileName(Path.GetDirectoryName(path)));
+            Assert.Contains("Ade/Sons", TextOf(path));
         }
     }
 }

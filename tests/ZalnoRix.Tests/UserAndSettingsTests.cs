@@ -1,7 +1,12 @@
+using System;
+using System.Data.SQLite;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading.Tasks;
 using Xunit;
 using ZalnoRix.BusinessLogic;
+using ZalnoRix.Data;
 using ZalnoRix.Models;
 
 namespace ZalnoRix.Tests
@@ -13,8 +18,11 @@ namespace ZalnoRix.Tests
         {
             TestDatabase.Reset();
             Assert.True(UserBLL.AddUser(new User { FullName = "Joy A", Username = "joy", Password = "pw1", Role = "Cashier" }));
+            Assert.True(UserBLL.AddUser(new User { FullName = "Tade B", Username = "tade", Password = "pw1", Role = "Cashier" }));
             var joy = UserBLL.GetAllUsers().Single(u => u.Username == "joy");
-            Assert.Equal(UserBLL.HashPassword("pw1"), joy.Password);
+            Assert.True(UserBLL.VerifyPassword("pw1", joy.Password));
+            // Salted: the same password is stored differently for each user
+            Assert.NotEqual(UserBLL.GetAllUsers().Single(u => u.Username == "tade").Password, joy.Password);
 
             Assert.NotNull(UserBLL.Login("joy", "pw1"));
             Assert.Null(UserBLL.Login("joy", "wrong"));
@@ -31,6 +39,13 @@ namespace ZalnoRix.Tests
 
             Assert.True(UserBLL.DeleteUser(joy.Id));
             Assert.Null(UserBLL.Login("joy", "123456"));
+
+            // An older database's unsalted SHA-256 hash still logs in
+            using (var conn = DatabaseHelper.GetConnection())
+            {
+                new SQLiteCommand($"UPDATE Users SET Password = '{Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("old1")))}' WHERE Username = 'tade'", conn).ExecuteNonQuery();
+            }
+            Assert.NotNull(UserBLL.Login("tade", "old1"));
         }
 
         [Fact]

@@ -367,7 +367,7 @@ namespace ZalnoRix.Views
             try
             {
                 string path = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop);
-                string fileName = $"Statement_{selectedDebt.CustomerName.Replace(" ", "_")}_{DateTime.Now:yyyyMMdd}.pdf";
+                string fileName = $"Statement_{string.Join("_", selectedDebt.CustomerName.Split(Path.GetInvalidFileNameChars())).Replace(" ", "_")}_{DateTime.Now:yyyyMMdd}.pdf";
                 string filePath = Path.Combine(path, fileName);
                 var payments = await Task.Run(() => DebtDAL.GetPaymentsForDebt(selectedDebt.Id));
 

@@ -142,6 +142,7 @@ namespace ZalnoRix.Views
             }
 
             string method = (cmbPaymentMethod.SelectedItem as ComboBoxItem)?.Content.ToString() ?? "Cash";
+            var debt = _selectedDebt;
             btnRecordPayment.IsEnabled = false;
 
             try
@@ -151,7 +152,7 @@ namespace ZalnoRix.Views
                 
                 while (retries > 0)
                 {
-                    success = await Task.Run(() => DebtDAL.ProcessPayment(_selectedDebt.Id, amountPaid, method));
+                    success = await Task.Run(() => DebtDAL.ProcessPayment(debt.Id, amountPaid, method));
                     if (success) break;
                     retries--;
                     if (retries > 0) await Task.Delay(500);
@@ -159,11 +160,11 @@ namespace ZalnoRix.Views
 
                 if (success)
                 {
-                    _selectedDebt.Balance -= amountPaid;
+                    debt.Balance -= amountPaid;
                     var printRes = MessageBox.Show("Payment recorded successfully! Would you like to print a payment receipt?", "Success", MessageBoxButton.YesNo, MessageBoxImage.Information);
                     if (printRes == MessageBoxResult.Yes)
                     {
-                        PrintDebtReceiptInternal(_selectedDebt, amountPaid, method, _settings);
+                        PrintDebtReceiptInternal(debt, amountPaid, method, _settings);
                     }
 
                     LoadDebts();

@@ -93,6 +93,12 @@ namespace ZalnoRix.Views
 
         private void BtnEdit_Click(object sender, RoutedEventArgs e)
         {
+            if (currentUserRole != "Admin" && currentUserRole != "Manager")
+            {
+                MessageBox.Show("You do not have permission to edit stock.", "Access Denied", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
+
             if (dgProducts.SelectedItem is Product selected)
             {
                 var editWindow = new AddProductWindow(selected) { Owner = Window.GetWindow(this) };
