@@ -20,8 +20,12 @@ namespace ZalnoRix.BusinessLogic
         public static string HashPassword(string password)
         {
             byte[] salt = RandomNumberGenerator.GetBytes(16);
-            byte[] hash = Rfc2898DeriveBytes.Pbkdf2(password ?? string.Empty, salt, HashIterations, HashAlgorithmName.SHA256, 32);
-            return $"{Convert.ToHexString(salt)}:{Convert.ToHexString(hash)}";
+            return $"{Convert.ToHexString(salt)}:{Convert.ToHexString(DeriveKey(password, salt))}";
+        }
+
+        private static byte[] DeriveKey(string password, byte[] salt)
+        {
+            return Rfc2898DeriveBytes.Pbkdf2(password ?? string.Empty, salt, HashIterations, HashAlgorithmName.SHA256, 32);
         }
 
         /// <summary>Checks a password against a stored "salt:hash", or against an older database's unsalted SHA-256 hex.</summary>
@@ -29,7 +33,7 @@ namespace ZalnoRix.BusinessLogic
         {
             string[] parts = (stored ?? string.Empty).Split(':');
             string computed = parts.Length == 2
-                ? Convert.ToHexString(Rfc2898DeriveBytes.Pbkdf2(password ?? string.Empty, Convert.FromHexString(parts[0]), HashIterations, HashAlgorithmName.SHA256, 32))
+                ? Convert.ToHexString(DeriveKey(password, Convert.FromHexString(parts[0])))
                 : Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(password ?? string.Empty)));
             return CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(computed), Encoding.ASCII.GetBytes(parts[parts.Length - 1]));
         }

@@ -38,8 +38,16 @@ namespace ZalnoRix.Data
                     using (var conn = GetConnection())
                     using (var cmd = new SQLiteCommand(Schema, conn))
                     {
-                        cmd.Parameters.AddWithValue("@adminPassword", UserBLL.HashPassword("123456"));
                         cmd.ExecuteNonQuery();
+
+                        // The password hash is slow by design: make it only when the admin is seeded
+                        cmd.CommandText = "SELECT COUNT(*) FROM Users";
+                        if (Convert.ToInt64(cmd.ExecuteScalar()) == 0)
+                        {
+                            cmd.CommandText = "INSERT INTO Users (FullName, Username, Password, Role) VALUES ('Administrator', 'admin', @adminPassword, 'Admin')";
+                            cmd.Parameters.AddWithValue("@adminPassword", UserBLL.HashPassword("123456"));
+                            cmd.ExecuteNonQuery();
+                        }
                     }
                 }
                 catch (Exception ex)
@@ -151,9 +159,6 @@ namespace ZalnoRix.Data
                 CloudId TEXT
             );
             INSERT OR IGNORE INTO Customers (Id, Name, DebtBalance, CreatedAt, IsSynced)
-                VALUES (1, 'Walk-in Customer', 0, DATETIME('now'), 0);
-            INSERT INTO Users (FullName, Username, Password, Role)
-                SELECT 'Administrator', 'admin', @adminPassword, 'Admin'
-                WHERE NOT EXISTS (SELECT 1 FROM Users);";
+                VALUES (1, 'Walk-in Customer', 0, DATETIME('now'), 0);";
     }
 }
