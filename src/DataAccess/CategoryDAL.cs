@@ -4,16 +4,16 @@ using System.Data;
 using System.Data.SQLite;
 using ZalnoRix.Data;
 using ZalnoRix.Models;
-using ZalnoRix.Helpers; // 🟢 Ensure Logger namespace is active
+using ZalnoRix.Helpers;
 
 namespace ZalnoRix.DataAccess
 {
     public static class CategoryDAL
     {
-        // 🟢 Thread-safety lock object
+        // Thread-safety lock object
         private static readonly object _dbLock = new object();
 
-        // 🟢 Pro-Level ensure connection is opened
+        // Ensure the connection is opened
         private static SQLiteConnection GetOpenedConnection()
         {
             var conn = DatabaseHelper.GetConnection();
@@ -34,7 +34,7 @@ namespace ZalnoRix.DataAccess
 
             try
             {
-                lock (_dbLock) // 🟢 Thread safety lock
+                lock (_dbLock) // Thread safety lock
                 {
                     using (var conn = GetOpenedConnection())
                     using (var cmd = new SQLiteCommand("SELECT Id, Name, IFNULL(TaxRate, 0) FROM Categories ORDER BY Name ASC", conn))
@@ -55,12 +55,12 @@ namespace ZalnoRix.DataAccess
             return list;
         }
 
-        /// <summary> 🟢 Fetches a single category by its id </summary>
+        /// <summary> Fetches a single category by its id </summary>
         public static Category? GetCategoryById(int id)
         {
             try
             {
-                lock (_dbLock) // 🟢 Thread safety lock
+                lock (_dbLock) // Thread safety lock
                 {
                     using (var conn = GetOpenedConnection())
                     using (var cmd = new SQLiteCommand("SELECT Id, Name, IFNULL(TaxRate, 0) FROM Categories WHERE Id=@Id LIMIT 1", conn))
@@ -89,7 +89,7 @@ namespace ZalnoRix.DataAccess
 
             try
             {
-                lock (_dbLock) // 🟢 Thread safety lock
+                lock (_dbLock) // Thread safety lock
                 {
                     using (var conn = GetOpenedConnection())
                     using (var cmd = new SQLiteCommand("SELECT Id, Name, IFNULL(TaxRate, 0) FROM Categories WHERE Name=@Name LIMIT 1", conn))
@@ -125,7 +125,7 @@ namespace ZalnoRix.DataAccess
 
             try
             {
-                lock (_dbLock) // 🟢 Thread safety lock
+                lock (_dbLock) // Thread safety lock
                 {
                     // 1. Duplicate Check inside lock
                     if (GetCategoryByName(category.Name) != null)
@@ -138,7 +138,7 @@ namespace ZalnoRix.DataAccess
                         cmd.Parameters.AddWithValue("@Name", category.Name);
                         cmd.Parameters.AddWithValue("@TaxRate", (double)category.TaxRate);
 
-                        // 🟢 Fetch returned ID & update the model object
+                        // Fetch returned ID & update the model object
                         var result = cmd.ExecuteScalar();
                         if (result != null && result != DBNull.Value)
                         {
@@ -160,7 +160,7 @@ namespace ZalnoRix.DataAccess
         {
             try
             {
-                lock (_dbLock) // 🟢 Thread safety lock
+                lock (_dbLock) // Thread safety lock
                 {
                     using (var conn = GetOpenedConnection())
                     using (var cmd = new SQLiteCommand("DELETE FROM Categories WHERE Id=@Id", conn))

@@ -10,14 +10,14 @@ namespace ZalnoRix.DataAccess
 {
     public static class ProductDAL
     {
-        // PRODUCTION HARDENING: Global lock for database operations to prevent SQLITE_BUSY and lock errors
+        // Global lock for database operations to prevent SQLITE_BUSY and lock errors
         private static readonly object _dbLock = new object();
 
         // Products with the names of their category and sub-category
         private const string SelectProducts = "SELECT *, (SELECT Name FROM Categories WHERE Id = Products.CategoryId) AS Category, " +
             "(SELECT Name FROM SubCategories WHERE Id = Products.SubCategoryId) AS SubCategory FROM Products";
         #region Schema Discovery
-        // PRODUCTION HARDENING: Ensure all logic-required columns exist
+        // Ensure all logic-required columns exist
         private static void EnsureColumnsExist()
         {
             lock (_dbLock)
@@ -86,7 +86,7 @@ namespace ZalnoRix.DataAccess
         }
         #endregion
 
-        #region Inventory Client
+        #region Stock Levels
 
         public static int GetProductCount()
         {
@@ -139,7 +139,7 @@ namespace ZalnoRix.DataAccess
         }
         #endregion
 
-        #region Inventory Client
+        #region Writes & Sync Status
         public static bool AddProduct(Product p)
         {
             try

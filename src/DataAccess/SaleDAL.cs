@@ -16,7 +16,7 @@ namespace ZalnoRix.DataAccess
         private static readonly object _dbLock = new object();
 
         // =========================================================================
-        // 🔥 GET UNSYNCED SALES (FOR OFFLINE-TO-CLOUD POS BACKUP ENGINE)
+        // GET UNSYNCED SALES (FOR OFFLINE-TO-CLOUD POS BACKUP ENGINE)
         // =========================================================================
         public static List<Sale> GetUnsyncedSales()
         {
@@ -49,7 +49,7 @@ namespace ZalnoRix.DataAccess
         }
 
         // =========================================================================
-        // 🔥 UPDATE SYNC STATUS (CLOUD UPLOAD VERIFICATION)
+        // UPDATE SYNC STATUS (CLOUD UPLOAD VERIFICATION)
         // =========================================================================
         public static void UpdateSyncStatus(int saleId, bool status, string cloudId)
         {
@@ -88,14 +88,14 @@ namespace ZalnoRix.DataAccess
         }
 
         // =========================================================================
-        // 1. ADD SALE (FULL TRANSACTION WITH STOCK & DEBT UPDATES)
+        // ADD SALE (FULL TRANSACTION WITH STOCK & DEBT UPDATES)
         // =========================================================================
         public static int AddSale(Sale sale)
         {
             if (sale == null) throw new ArgumentNullException(nameof(sale));
             if (sale.Items == null || sale.Items.Count == 0) return 0;
 
-            // 🟢 Guest Walk-in Customer Enforcer
+            // Guest Walk-in Customer Enforcer
             if (sale.CustomerId == null || sale.CustomerId <= 0)
             {
                 sale.CustomerId = 1; // Default POS Walk-in Account Id = 1
@@ -203,7 +203,7 @@ namespace ZalnoRix.DataAccess
         }
 
         // =======================
-        // 2. GET SALE ITEMS
+        // GET SALE ITEMS
         // =======================
         public static List<SaleItem> GetSaleItems(int saleId)
         {
@@ -250,7 +250,7 @@ namespace ZalnoRix.DataAccess
         }
 
         // =======================
-        // 3. GET SALES BY ID
+        // GET SALE BY ID
         // =======================
         public static Sale? GetSaleById(int saleId)
         {
@@ -285,7 +285,7 @@ namespace ZalnoRix.DataAccess
         }
 
         // =======================
-        // 4. GET SALES (DATE RANGE)
+        // GET SALES (DATE RANGE)
         // =======================
         public static List<Sale> GetSales(DateTime from, DateTime to)
         {
@@ -322,7 +322,7 @@ namespace ZalnoRix.DataAccess
         }
 
         // =======================
-        // 5. GET SALES BY CUSTOMER ID
+        // GET SALES BY CUSTOMER ID
         // =======================
         public static List<Sale> GetSalesByCustomerId(int customerId)
         {

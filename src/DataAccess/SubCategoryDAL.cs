@@ -75,7 +75,7 @@ namespace ZalnoRix.DataAccess
         }
 
         /// <summary>
-        /// [LOGIC]: Retrieves all subcategories for a specific Category ID.
+        /// Retrieves all subcategories for a specific Category ID.
         /// </summary>
         public static List<SubCategory> GetSubCategoriesByCategory(int categoryId)
         {
@@ -171,7 +171,7 @@ namespace ZalnoRix.DataAccess
         }
 
         /// <summary>
-        /// [LOGIC]: Helper method to map SQLite reader columns to the SubCategory model.
+        /// Helper method to map SQLite reader columns to the SubCategory model.
         /// </summary>
         private static SubCategory MapReaderToSubCategory(SQLiteDataReader r)
         {

@@ -115,7 +115,6 @@ namespace ZalnoRix.Views
             decimal salePrice, costPrice;
             int qty;
 
-            // Reuse your existing validation logic
             if (!ValidateInputs(out salePrice, out costPrice, out qty)) return;
 
             try

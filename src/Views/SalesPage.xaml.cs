@@ -13,7 +13,7 @@ namespace ZalnoRix.Views
 {
     public partial class SalesPage : UserControl
     {
-        // 🔒 Centralized lock to prevent database race conditions across the entire POS
+        // Centralized lock to prevent database race conditions across the entire POS
         private static readonly object _checkoutLock = new object();
 
         private readonly SalesBLL _salesBLL;
@@ -171,7 +171,7 @@ namespace ZalnoRix.Views
                 return;
             }
 
-            // ✅ CATCH DIVERSE PRODUCTS
+            // CATCH DIVERSE PRODUCTS
             if (product.IsDiverse)
             {
                 AddDiverse(product.Name, product.UnitPrice);
@@ -199,7 +199,7 @@ namespace ZalnoRix.Views
             GrandTotalText.Text = total.ToString("N2", System.Globalization.CultureInfo.InvariantCulture);
             CurrencyText.Text = currency;
 
-            // ✅ SAFE BUT STRICT parsing (keep decimal behavior)
+            // Safe but strict decimal parsing
             if (!decimal.TryParse(
                 AmountGivenBox.Text
                     .Replace("₦", "")
@@ -228,7 +228,7 @@ namespace ZalnoRix.Views
             if ((sender as Button)?.DataContext is SaleItem item)
             {
 
-                // ✅ Validation
+                // Validation
                 var product = ZalnoRix.Business.ProductBLL.GetAllProducts()
                               .FirstOrDefault(p => p.Id == item.ProductId);
 
@@ -294,7 +294,7 @@ namespace ZalnoRix.Views
         {
             if (string.IsNullOrWhiteSpace(barcode)) return;
 
-            // ✅ Fetch barcode match off the UI thread
+            // Fetch barcode match off the UI thread
             var product = await Task.Run(() => ZalnoRix.Business.ProductBLL.GetProductByBarcode(barcode.Trim()));
 
             if (product != null)
@@ -325,7 +325,7 @@ namespace ZalnoRix.Views
             string paymentMethod = (PaymentMethodBox.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "Cash";
 
             // =========================
-            // ✅ STOCK CHANGE GUARD
+            // STOCK CHANGE GUARD
             // =========================
             foreach (var item in CartManager.CartItems)
             {
@@ -389,13 +389,13 @@ namespace ZalnoRix.Views
             }
 
             // =========================
-            // ✅ RUN CHECKOUT SAFELY IN BACKGROUND WITH LOCKING
+            // RUN CHECKOUT SAFELY IN BACKGROUND WITH LOCKING
             // =========================
             CheckoutBtn.IsEnabled = false;
 
             await Task.Run(() =>
             {
-                // ⛔ Critical Section: Absolutely no two checkouts can run simultaneously
+                // Critical Section: Absolutely no two checkouts can run simultaneously
                 lock (_checkoutLock)
                 {
                     try
@@ -415,7 +415,7 @@ namespace ZalnoRix.Views
                             ProcessedBy = currentUsername,
                             Items = CartManager.CartItems.ToList(),
 
-                            // ✅ CRM AND PROFIT INTEGRATION
+                            // CRM AND PROFIT INTEGRATION
                             IsCredit = isDebtSale,
                             CustomerName = customerName,
                             CustomerId = linkedCustomerId,
@@ -430,7 +430,7 @@ namespace ZalnoRix.Views
                             sale.Id = saleId;
 
                             // =========================
-                            // 🖨️ PRINT RECEIPT
+                            // PRINT RECEIPT
                             // =========================
                             var printerName = _settings?.ReceiptPrinterName ?? "";
 
@@ -459,7 +459,7 @@ namespace ZalnoRix.Views
                             }
 
                             // =========================
-                            // ✅ UI UPDATE
+                            // UI UPDATE
                             // =========================
                             Application.Current.Dispatcher.Invoke(() =>
                             {

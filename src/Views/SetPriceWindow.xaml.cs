@@ -43,7 +43,7 @@ namespace ZalnoRix.Views
 
         private void OkBtn_Click(object sender, RoutedEventArgs e)
         {
-            // ✅ Parse Price and reject negatives
+            // Parse Price and reject negatives
             if (!decimal.TryParse(PriceBox.Text.Replace("₦", "").Replace("$", "").Trim(), out decimal price) || price < 0)
             {
                 MessageBox.Show("Please enter a valid numeric price.", "Invalid Price", MessageBoxButton.OK, MessageBoxImage.Warning);
