@@ -166,8 +166,7 @@ namespace ZalnoRix.DataAccess
                     using (var cmd = new SQLiteCommand("DELETE FROM Categories WHERE Id=@Id", conn))
                     {
                         cmd.Parameters.AddWithValue("@Id", id);
-                        int affectedRows = cmd.ExecuteNonQuery();
-                        return affectedRows > 0;
+                        return cmd.ExecuteNonQuery() > 0;
                     }
                 }
             }

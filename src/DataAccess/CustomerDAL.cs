@@ -39,12 +39,12 @@ namespace ZalnoRix.DataAccess
                 }
                 catch (SQLiteException ex) when (ex.ResultCode == SQLiteErrorCode.Busy || ex.ResultCode == SQLiteErrorCode.Locked)
                 {
-                    ZalnoRix.Helpers.Logger.Error($"Database Busy: UpdateDebtBalance failed for ID {customerId}.", ex);
+                    Logger.Error($"Database Busy: UpdateDebtBalance failed for ID {customerId}.", ex);
                     throw;
                 }
-                catch (System.Exception ex)
+                catch (Exception ex)
                 {
-                    ZalnoRix.Helpers.Logger.Error($"CustomerDAL: UpdateDebtBalance failure for ID {customerId}", ex);
+                    Logger.Error($"CustomerDAL: UpdateDebtBalance failure for ID {customerId}", ex);
                 }
             }
         }

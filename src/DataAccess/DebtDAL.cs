@@ -57,7 +57,7 @@ namespace ZalnoRix.DataAccess
                             (@custId, @name, @phone, @total, @bal, @saleId, @due, @status, @created, 0, NULL);
                             SELECT last_insert_rowid();", conn);
 
-                        cmd.Parameters.AddWithValue("@custId", (object)debt.CustomerId ?? DBNull.Value);
+                        cmd.Parameters.AddWithValue("@custId", debt.CustomerId);
                         cmd.Parameters.AddWithValue("@name", debt.CustomerName ?? "Walking Customer");
                         cmd.Parameters.AddWithValue("@phone", (object?)debt.PhoneNumber ?? DBNull.Value);
                         cmd.Parameters.AddWithValue("@total", debt.TotalAmount);
@@ -81,12 +81,12 @@ namespace ZalnoRix.DataAccess
                                 UpdateSyncStatus(debt.Id, true, debt.CloudId);
                             }
                         }
-                        catch (Exception ex) { ZalnoRix.Helpers.Logger.Error("DebtDAL: Initial sync failed", ex); }
+                        catch (Exception ex) { Logger.Error("DebtDAL: Initial sync failed", ex); }
                     });
                 }
                 catch (Exception ex)
                 {
-                    ZalnoRix.Helpers.Logger.Error("DebtDAL: AddDebtRecord failed", ex);
+                    Logger.Error("DebtDAL: AddDebtRecord failed", ex);
                     throw;
                 }
             }
@@ -162,7 +162,7 @@ namespace ZalnoRix.DataAccess
                                     var paymentSynced = await _firebase.SyncDebtPaymentToCloud(payment);
                                     if (paymentSynced) { UpdatePaymentSyncStatus(payment.Id, true, payment.CloudId); }
                                 }
-                                catch (Exception ex) { ZalnoRix.Helpers.Logger.Error("DebtDAL: Payment sync failed", ex); }
+                                catch (Exception ex) { Logger.Error("DebtDAL: Payment sync failed", ex); }
                             });
 
                             return true;
@@ -170,7 +170,7 @@ namespace ZalnoRix.DataAccess
                         catch (Exception ex)
                         {
                             tran.Rollback();
-                            ZalnoRix.Helpers.Logger.Error("DebtDAL: ProcessPayment Transaction Failed", ex);
+                            Logger.Error("DebtDAL: ProcessPayment Transaction Failed", ex);
                             return false;
                         }
                     }
@@ -242,7 +242,7 @@ namespace ZalnoRix.DataAccess
                     while (r.Read()) results.Add(MapReaderToDebt(r));
                 }
             }
-            catch (Exception ex) { ZalnoRix.Helpers.Logger.Error("DebtDAL: GetDebtsByQuery failed", ex); }
+            catch (Exception ex) { Logger.Error("DebtDAL: GetDebtsByQuery failed", ex); }
             return results;
         }
 
@@ -272,7 +272,7 @@ namespace ZalnoRix.DataAccess
                     }
                 }
             }
-            catch (Exception ex) { ZalnoRix.Helpers.Logger.Error("DebtDAL: GetPaymentsByQuery failed", ex); }
+            catch (Exception ex) { Logger.Error("DebtDAL: GetPaymentsByQuery failed", ex); }
             return results;
         }
 

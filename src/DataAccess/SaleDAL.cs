@@ -432,15 +432,14 @@ namespace ZalnoRix.DataAccess
         private static Sale MapReaderToSale(SQLiteDataReader r)
         {
             Sale sale = new Sale();
-            int id = Convert.ToInt32(r["Id"]);
 
-            sale.Id = id;
+            sale.Id = Convert.ToInt32(r["Id"]);
             sale.SaleDate = DateTime.TryParse(r["SaleDate"]?.ToString(), out var d) ? d : DateTime.Now;
             sale.PaymentMethod = r["PaymentMethod"]?.ToString() ?? "Cash";
             sale.TotalAmount = GetSafeDecimal(r, "TotalAmount");
 
-            sale.AmountGiven = r.IsDBNull(r.GetOrdinal("AmountGiven")) ? (decimal?)null : GetSafeDecimal(r, "AmountGiven");
-            sale.Change = r.IsDBNull(r.GetOrdinal("Change")) ? (decimal?)null : GetSafeDecimal(r, "Change");
+            sale.AmountGiven = r.IsDBNull(r.GetOrdinal("AmountGiven")) ? null : GetSafeDecimal(r, "AmountGiven");
+            sale.Change = r.IsDBNull(r.GetOrdinal("Change")) ? null : GetSafeDecimal(r, "Change");
 
             sale.TaxTotal = GetSafeDecimal(r, "TaxTotal");
             sale.ProcessedBy = GetSafeString(r, "ProcessedBy");
@@ -449,7 +448,7 @@ namespace ZalnoRix.DataAccess
             sale.IsSynced = GetSafeInt(r, "IsSynced") == 1;
             sale.CloudId = r.IsDBNull(r.GetOrdinal("CloudId")) ? null : r["CloudId"].ToString();
 
-            sale.CustomerId = r.IsDBNull(r.GetOrdinal("CustomerId")) ? (int?)null : Convert.ToInt32(r["CustomerId"]);
+            sale.CustomerId = r.IsDBNull(r.GetOrdinal("CustomerId")) ? null : Convert.ToInt32(r["CustomerId"]);
             sale.CustomerName = r.IsDBNull(r.GetOrdinal("CustomerName")) ? null : r["CustomerName"].ToString();
             sale.TotalSaleProfit = GetSafeDecimal(r, "TotalSaleProfit");
 

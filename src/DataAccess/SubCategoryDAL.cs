@@ -24,7 +24,7 @@ namespace ZalnoRix.DataAccess
                 {
                     using (var conn = DatabaseHelper.GetConnection())
                     {
-                        if (conn.State != System.Data.ConnectionState.Open) conn.Open();
+                        if (conn.State != ConnectionState.Open) conn.Open();
                         using (var cmd = new SQLiteCommand("SELECT Id, CategoryId, Name FROM SubCategories WHERE Name=@name AND CategoryId=@cid LIMIT 1", conn))
                         {
                             cmd.Parameters.AddWithValue("@name", name);

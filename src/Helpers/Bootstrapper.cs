@@ -70,8 +70,7 @@ namespace ZalnoRix.Helpers
                         // Also expose via Application.Current if available
                         if (Application.Current != null)
                         {
-                            object appInstance = Application.Current;
-                            try { ((dynamic)appInstance).FirebaseService = CloudService; }
+                            try { ((dynamic)Application.Current).FirebaseService = CloudService; }
                             catch { }
                         }
                         LogToFile("FirebaseService initialized successfully");

@@ -47,7 +47,7 @@ namespace ZalnoRix.Views
                  chkTaxable.IsChecked = productToEdit.IsTaxable;
                  dpExpiryDate.SelectedDate = (productToEdit.ExpiryDate.HasValue && productToEdit.ExpiryDate.Value > DateTime.MinValue) 
                                               ? productToEdit.ExpiryDate 
-                                              : (DateTime?)null;
+                                              : null;
 
                 if (!string.IsNullOrEmpty(productToEdit.Category))
                     cmbCategory.SelectedItem = productToEdit.Category;

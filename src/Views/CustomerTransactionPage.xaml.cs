@@ -86,7 +86,7 @@ namespace ZalnoRix.Views
             Document document = new Document(PageSize.A4.Rotate(), 36, 36, 54, 54);
             using (FileStream fs = new FileStream(filePath, FileMode.Create))
             {
-                PdfWriter writer = PdfWriter.GetInstance(document, fs);
+                PdfWriter.GetInstance(document, fs);
                 document.Open();
 
                 Font titleFont = FontFactory.GetFont("Helvetica-Bold", 22f, BaseColor.BLACK);
@@ -168,9 +168,9 @@ namespace ZalnoRix.Views
             }
         }
 
-        private iTextSharp.text.pdf.PdfPCell CreateCell(string text, iTextSharp.text.Font font, iTextSharp.text.BaseColor bg, int align)
+        private PdfPCell CreateCell(string text, Font font, BaseColor bg, int align)
         {
-            PdfPCell cell = new PdfPCell(new iTextSharp.text.Phrase(text, font));
+            PdfPCell cell = new PdfPCell(new Phrase(text, font));
             cell.BackgroundColor = bg;
             cell.HorizontalAlignment = align;
             cell.VerticalAlignment = Element.ALIGN_MIDDLE;

@@ -46,8 +46,8 @@ namespace ZalnoRix.Views
 
         public Func<double, string> CurrencyFormatter { get; set; }
 
-        private readonly string currentUsername = null;
-        private readonly string currentUserRole = null;
+        private readonly string currentUsername;
+        private readonly string currentUserRole;
 
         public ReportsPage(string username, string role)
         {

@@ -59,7 +59,7 @@ namespace ZalnoRix.Views
                         item.TaxAmount = POSHelper.CalculateTax(item);
                         item.Total = POSHelper.CalculateTotal(item);
                         RefreshCart();
-                    }), System.Windows.Threading.DispatcherPriority.Background);
+                    }), DispatcherPriority.Background);
                 }
             }
         }

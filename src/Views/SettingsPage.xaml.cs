@@ -198,8 +198,8 @@ namespace ZalnoRix.Views
                 _currentSettings.BusinessPhone = BusinessPhoneBox.Text.Trim();
                 _currentSettings.BusinessTaxID = BusinessTaxIdBox.Text.Trim();
 
-                if (TaxModeSelector.SelectedItem is ComboBoxItem testItem)
-                    _currentSettings.TaxMode = int.Parse(testItem.Tag.ToString());
+                if (TaxModeSelector.SelectedItem is ComboBoxItem taxModeItem)
+                    _currentSettings.TaxMode = int.Parse(taxModeItem.Tag.ToString());
 
                 _currentSettings.ReceiptPrinterName = ReceiptPrinterNameBox.Text.Trim();
                 _currentSettings.PrinterConnectionType = PrinterConnectionSelector.Text;

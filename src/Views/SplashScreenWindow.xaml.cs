@@ -29,7 +29,7 @@ namespace ZalnoRix.Views
             _dotsTimer.Tick += AnimateDots;
             _dotsTimer.Start();
 
-            Helpers.Logger.Info("Splash Screen UI displayed.");
+            Logger.Info("Splash Screen UI displayed.");
         }
 
         public void SetStatus(string message)
