@@ -88,11 +88,11 @@ namespace ZalnoRix.Data
                 }
             }
             if (!hasCurrency)
-                new SQLiteCommand("ALTER TABLE Sales ADD COLUMN Currency TEXT DEFAULT '₦';", conn).ExecuteNonQuery();
+                using (var cmd = new SQLiteCommand("ALTER TABLE Sales ADD COLUMN Currency TEXT DEFAULT '₦';", conn)) cmd.ExecuteNonQuery();
             if (!hasRate)
-                new SQLiteCommand("ALTER TABLE Sales ADD COLUMN ExchangeRate REAL DEFAULT 1.0;", conn).ExecuteNonQuery();
+                using (var cmd = new SQLiteCommand("ALTER TABLE Sales ADD COLUMN ExchangeRate REAL DEFAULT 1.0;", conn)) cmd.ExecuteNonQuery();
 
-            new SQLiteCommand("UPDATE Sales SET Currency='₦', ExchangeRate=1.0 WHERE Currency IS NULL OR Currency='';", conn).ExecuteNonQuery();
+            using (var cmd = new SQLiteCommand("UPDATE Sales SET Currency='₦', ExchangeRate=1.0 WHERE Currency IS NULL OR Currency='';", conn)) cmd.ExecuteNonQuery();
         }
 
         private static void EnsureSaleItemsColumns(SQLiteConnection conn)
@@ -110,13 +110,13 @@ namespace ZalnoRix.Data
                 }
             }
             if (!hasTaxRate)
-                new SQLiteCommand("ALTER TABLE SaleItems ADD COLUMN TaxRate REAL DEFAULT 0;", conn).ExecuteNonQuery();
+                using (var cmd = new SQLiteCommand("ALTER TABLE SaleItems ADD COLUMN TaxRate REAL DEFAULT 0;", conn)) cmd.ExecuteNonQuery();
             if (!hasTaxAmount)
-                new SQLiteCommand("ALTER TABLE SaleItems ADD COLUMN TaxAmount REAL DEFAULT 0;", conn).ExecuteNonQuery();
+                using (var cmd = new SQLiteCommand("ALTER TABLE SaleItems ADD COLUMN TaxAmount REAL DEFAULT 0;", conn)) cmd.ExecuteNonQuery();
             if (!hasCategoryId)
-                new SQLiteCommand("ALTER TABLE SaleItems ADD COLUMN CategoryId INTEGER DEFAULT 0;", conn).ExecuteNonQuery();
+                using (var cmd = new SQLiteCommand("ALTER TABLE SaleItems ADD COLUMN CategoryId INTEGER DEFAULT 0;", conn)) cmd.ExecuteNonQuery();
 
-            new SQLiteCommand("UPDATE SaleItems SET TaxRate=0, TaxAmount=0, CategoryId=0 WHERE TaxRate IS NULL OR TaxAmount IS NULL OR CategoryId IS NULL;", conn).ExecuteNonQuery();
+            using (var cmd = new SQLiteCommand("UPDATE SaleItems SET TaxRate=0, TaxAmount=0, CategoryId=0 WHERE TaxRate IS NULL OR TaxAmount IS NULL OR CategoryId IS NULL;", conn)) cmd.ExecuteNonQuery();
         }
     }
 }

@@ -45,6 +45,7 @@ namespace ZalnoRix.DataAccess
                 catch (Exception ex)
                 {
                     Logger.Error($"CustomerDAL: UpdateDebtBalance failure for ID {customerId}", ex);
+                    throw;
                 }
             }
         }
@@ -144,7 +145,7 @@ namespace ZalnoRix.DataAccess
                 using var reader = cmd.ExecuteReader();
                 while (reader.Read()) results.Add(MapReaderToCustomer(reader));
             }
-            catch (Exception ex) { Logger.Error("CustomerDAL: GetAllCustomers failed", ex); }
+            catch (Exception ex) { Logger.Error("CustomerDAL: GetAllCustomers failed", ex); throw; }
             return results;
         }
 

@@ -139,7 +139,7 @@ namespace ZalnoRix.DataAccess
 
                             if (updatedDebt.CustomerId > 0)
                             {
-                                using (var cmd = new SQLiteCommand("UPDATE Customers SET DebtBalance = ROUND(IFNULL(DebtBalance, 0) - @amt, 2) WHERE Id = @id", conn, tran))
+                                using (var cmd = new SQLiteCommand("UPDATE Customers SET DebtBalance = ROUND(IFNULL(DebtBalance, 0) - @amt, 2), IsSynced = 0 WHERE Id = @id", conn, tran))
                                 {
                                     cmd.Parameters.AddWithValue("@amt", amountPaid);
                                     cmd.Parameters.AddWithValue("@id", updatedDebt.CustomerId);

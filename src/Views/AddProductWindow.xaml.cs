@@ -161,7 +161,7 @@ namespace ZalnoRix.Views
         {
             if (CreatedProduct == null) return;
 
-            string catName = cmbCategory.Text?.Trim() ?? "General";
+            string catName = string.IsNullOrWhiteSpace(cmbCategory.Text) ? "General" : cmbCategory.Text.Trim();
             string subName = cmbSubCategory.Text?.Trim() ?? "None";
             
             // --- Ensure Category Exists ---

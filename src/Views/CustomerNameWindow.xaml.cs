@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Linq;
 using ZalnoRix.DataAccess;
+using ZalnoRix.Helpers;
 using ZalnoRix.Models;
 
 namespace ZalnoRix.Views
@@ -33,7 +34,8 @@ namespace ZalnoRix.Views
             catch (Exception ex)
             {
                 _allCustomers = new List<Customer>();
-                Console.WriteLine("Error loading customers: " + ex.Message);
+                Logger.Error("CustomerNameWindow: LoadCustomers failed", ex);
+                MessageBox.Show($"Error loading customers: {ex.Message}", "Load Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
         

@@ -48,6 +48,7 @@ namespace ZalnoRix.Views
             {
                 if (string.IsNullOrEmpty(searchTerm)) { LoadDebts(); return; }
                 var filtered = await Task.Run(() => DebtDAL.SearchDebts(searchTerm));
+                if (searchTerm != txtSearch.Text.Trim()) return;
                 dgDebts.ItemsSource = filtered;
             }
             catch (Exception ex) { Logger.Error("Search failed", ex); }

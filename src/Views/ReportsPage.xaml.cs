@@ -72,6 +72,10 @@ namespace ZalnoRix.Views
                 SettingsBLL.OnCurrencyChanged -= ReportsPageCurrencyChanged;
                 SettingsBLL.OnCurrencyChanged += ReportsPageCurrencyChanged;
 
+                // The currency event is static: hold this page only while it is shown
+                Loaded += (s, e) => { SettingsBLL.OnCurrencyChanged -= ReportsPageCurrencyChanged; SettingsBLL.OnCurrencyChanged += ReportsPageCurrencyChanged; };
+                Unloaded += (s, e) => SettingsBLL.OnCurrencyChanged -= ReportsPageCurrencyChanged;
+
                 dpFrom.SelectedDate = DateTime.Today.AddDays(-7);
                 dpTo.SelectedDate = DateTime.Today;
 
@@ -87,29 +91,35 @@ namespace ZalnoRix.Views
         private void InitializeCloudSync()
         {
             if (Bootstrapper.CloudService == null) return;
+            var cloud = Bootstrapper.CloudService;
 
             // Handle new sale synced from another computer
-            Bootstrapper.CloudService.OnSaleSynced += (sale) =>
+            Action<Sale> onSale = (sale) =>
             {
                 Application.Current.Dispatcher.Invoke(() => HandleIncomingSale(sale));
             };
 
             // Handle debt updates synced from another computer
-            Bootstrapper.CloudService.OnDebtSynced += (updatedDebt) =>
+            Action<Debt> onDebt = (updatedDebt) =>
             {
                 Application.Current.Dispatcher.Invoke(() => HandleIncomingDebt(updatedDebt));
             };
 
             // Handle new debt payments synced from another computer
-            Bootstrapper.CloudService.OnPaymentSynced += (payment) =>
+            Action<DebtPayment> onPayment = (payment) =>
             {
                 Application.Current.Dispatcher.Invoke(() => HandleIncomingPayment(payment));
             };
+
+            // Listen only while the page is shown, so the service does not hold discarded pages
+            Loaded += (s, e) => { cloud.OnSaleSynced += onSale; cloud.OnDebtSynced += onDebt; cloud.OnPaymentSynced += onPayment; };
+            Unloaded += (s, e) => { cloud.OnSaleSynced -= onSale; cloud.OnDebtSynced -= onDebt; cloud.OnPaymentSynced -= onPayment; };
         }
 
         private void HandleIncomingSale(Sale sale)
         {
-            if (!_allSales.Any(s => s.Id == sale.Id))
+            if (!_allSales.Any(s => s.Id == sale.Id) && dpFrom.SelectedDate.HasValue && dpTo.SelectedDate.HasValue &&
+                sale.SaleDate >= dpFrom.SelectedDate.Value.Date && sale.SaleDate < dpTo.SelectedDate.Value.Date.AddDays(1))
             {
                 _allSales.Insert(0, sale);
                 _loadedSales.Insert(0, sale); // UI updates instantly
@@ -309,12 +319,13 @@ namespace ZalnoRix.Views
             {
                 string path = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop);
                 string filePath = Path.Combine(path, $"POS_Report_{DateTime.Now:yyyyMMdd_HHmm}.csv");
+                var sales = _allSales.ToList();
 
                 await Task.Run(() =>
                 {
                     var sb = new StringBuilder();
                     sb.AppendLine("Date,Total Revenue,Profit,Margin%");
-                    var grouped = _allSales.GroupBy(s => s.SaleDate.Date).OrderBy(g => g.Key);
+                    var grouped = sales.GroupBy(s => s.SaleDate.Date).OrderBy(g => g.Key);
                     foreach (var day in grouped)
                     {
                         decimal rev = day.Sum(x => x.TotalAmount);
@@ -326,7 +337,11 @@ namespace ZalnoRix.Views
                 });
                 MessageBox.Show("CSV Report saved to Desktop.", "Success", MessageBoxButton.OK, MessageBoxImage.Information);
             }
-            catch (Exception ex) { LogError("CSV Export", ex); }
+            catch (Exception ex)
+            {
+                LogError("CSV Export", ex);
+                MessageBox.Show("Could not export to CSV: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private async void BtnExportExcel_Click(object sender, RoutedEventArgs e)
@@ -341,10 +356,11 @@ namespace ZalnoRix.Views
             {
                 string path = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop);
                 string filePath = Path.Combine(path, $"Detailed_Sales_Report_{DateTime.Now:yyyyMMdd_HHmm}.xlsx");
+                var sales = _allSales.ToList();
 
                 await Task.Run(() =>
                 {
-                    _reportsBLL.ExportSalesToExcel(_allSales, filePath, _settings.BusinessName ?? "POS Store");
+                    _reportsBLL.ExportSalesToExcel(sales, filePath, _settings.BusinessName ?? "POS Store");
                 });
 
                 MessageBox.Show("Professional Excel report generated on your Desktop.", "Export Successful", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -421,7 +437,11 @@ namespace ZalnoRix.Views
                 });
                 MessageBox.Show("Statement saved to Desktop.", "Success", MessageBoxButton.OK, MessageBoxImage.Information);
             }
-            catch (Exception ex) { LogError("PrintStatement", ex); }
+            catch (Exception ex)
+            {
+                LogError("PrintStatement", ex);
+                MessageBox.Show("Could not save the statement: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private void FilterDebtList()
@@ -440,6 +460,7 @@ namespace ZalnoRix.Views
             if (dgDebtReport.SelectedItem is Debt selectedDebt)
             {
                 var payments = await Task.Run(() => DebtDAL.GetPaymentsForDebt(selectedDebt.Id));
+                if (dgDebtReport.SelectedItem != selectedDebt) return;
                 DebtPayments.Clear();
                 if (payments != null)
                 {

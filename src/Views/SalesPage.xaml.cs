@@ -46,6 +46,10 @@ namespace ZalnoRix.Views
             SettingsBLL.OnCurrencyChanged += CurrencyChanged;
 
             Loaded += (s, e) => BarcodeInputBox.Focus();
+
+            // The currency event is static: hold this page only while it is shown
+            Loaded += (s, e) => { SettingsBLL.OnCurrencyChanged -= CurrencyChanged; SettingsBLL.OnCurrencyChanged += CurrencyChanged; };
+            Unloaded += (s, e) => SettingsBLL.OnCurrencyChanged -= CurrencyChanged;
         }
         private void CartGrid_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
         {
@@ -392,6 +396,8 @@ namespace ZalnoRix.Views
             // RUN CHECKOUT SAFELY IN BACKGROUND WITH LOCKING
             // =========================
             CheckoutBtn.IsEnabled = false;
+            CartGrid.IsEnabled = false;
+            var cartItems = CartManager.CartItems.ToList();
 
             await Task.Run(() =>
             {
@@ -401,7 +407,7 @@ namespace ZalnoRix.Views
                     try
                     {
                         // Calculate Total Profit using CostPrice
-                        decimal totalProfit = CartManager.CartItems
+                        decimal totalProfit = cartItems
                             .Sum(i => (i.UnitPrice - i.CostPrice) * i.Quantity);
 
                         Sale sale = new Sale
@@ -411,9 +417,9 @@ namespace ZalnoRix.Views
                             TotalAmount = total,
                             AmountGiven = paid,
                             Change = paid > total && !isDebtSale ? (paid - total) : 0,
-                            TaxTotal = CartManager.CartItems.Sum(i => i.TaxAmount),
+                            TaxTotal = cartItems.Sum(i => i.TaxAmount),
                             ProcessedBy = currentUsername,
-                            Items = CartManager.CartItems.ToList(),
+                            Items = cartItems,
 
                             // CRM AND PROFIT INTEGRATION
                             IsCredit = isDebtSale,
@@ -497,6 +503,7 @@ namespace ZalnoRix.Views
             });
 
             CheckoutBtn.IsEnabled = true;
+            CartGrid.IsEnabled = true;
         }
         private void AmountGivenBox_TextChanged(object sender, TextChangedEventArgs e)
         {

@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SQLite;
 using System.Linq;
 using Xunit;
 using ZalnoRix.Business;
 using ZalnoRix.BusinessLogic;
+using ZalnoRix.Data;
 using ZalnoRix.DataAccess;
 using ZalnoRix.Models;
 
@@ -78,11 +80,13 @@ namespace ZalnoRix.Tests
             var sale = TwoItemSale(1000m, credit: true);
             _salesBLL.ProcessSale(sale);
             int debtId = DebtDAL.GetAllDebts().Single().Id;
+            CustomerDAL.UpdateSyncStatus(sale.CustomerId.Value, true, "cloud-1");
 
             Assert.True(DebtDAL.ProcessPayment(debtId, 650m, "Cash"));
             var debt = DebtDAL.GetAllDebts().Single();
             Assert.Equal(("Partial", 1000m), (debt.Status, debt.Balance));
-            Assert.Equal(1000m, CustomerDAL.GetCustomerById(sale.CustomerId.Value).DebtBalance);
+            var customer = CustomerDAL.GetCustomerById(sale.CustomerId.Value);
+            Assert.Equal((1000m, false), (customer.DebtBalance, customer.IsSynced));
 
             Assert.True(DebtDAL.ProcessPayment(debtId, 1000m, "Transfer"));
             debt = DebtDAL.GetAllDebts().Single();
@@ -91,6 +95,17 @@ namespace ZalnoRix.Tests
             Assert.Equal(2, DebtDAL.GetPaymentsForDebt(debtId).Count);
 
             Assert.False(DebtDAL.ProcessPayment(9999, 10m, "Cash"));
+        }
+
+        [Fact]
+        public void CustomerCallsPassADatabaseFailureOnToTheirCallers()
+        {
+            TestDatabase.Reset();
+            using (var conn = DatabaseHelper.GetConnection())
+            using (var cmd = new SQLiteCommand("DROP TABLE Customers", conn)) cmd.ExecuteNonQuery();
+
+            Assert.ThrowsAny<SQLiteException>(() => CustomerDAL.UpdateDebtBalance(1, 100m));
+            Assert.ThrowsAny<SQLiteException>(() => CustomerDAL.GetAllCustomers());
         }
 
         [Fact]
