@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Linq;
 using ZalnoRix.DataAccess;
-using ZalnoRix.Helpers;
 using ZalnoRix.Models;
 
 namespace ZalnoRix.Views
@@ -34,7 +33,6 @@ namespace ZalnoRix.Views
             catch (Exception ex)
             {
                 _allCustomers = new List<Customer>();
-                Logger.Error("CustomerNameWindow: LoadCustomers failed", ex);
                 MessageBox.Show($"Error loading customers: {ex.Message}", "Load Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
